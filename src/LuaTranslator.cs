@@ -364,7 +364,8 @@ internal sealed class LuaTranslator
         {
             var token = Current;
             _position++;
-            left = new LuaValue(token.Text, false);
+            // Every value is a C double, so a literal without a dot or exponent gets ".0".
+            left = new LuaValue(token.Text.All(char.IsDigit) ? token.Text + ".0" : token.Text, false);
         }
         else if (Current.Kind == LuaTokenKind.String)
         {

@@ -16,7 +16,7 @@ internal sealed record LuaFor(string Name, string Start, string Finish, string S
 /// Value holds the returned expression as text, so equality is plain string comparison and two
 /// returns of the same expression spelled differently are not equal.
 /// </summary>
-internal sealed record LuaReturn(string Value) : LuaStatement;
+internal sealed record LuaReturn(string? Value) : LuaStatement;
 
 /// <summary>
 /// A record with no members, so every LuaBreak compares equal to every other and prints the same

@@ -12,7 +12,7 @@ internal sealed class LuaTranslator
     private static readonly IReadOnlyDictionary<string, (int Precedence, string? Code)> BinaryOperators =
         new Dictionary<string, (int, string?)>(StringComparer.Ordinal)
         {
-            ["or"] = (1, "||"), ["and"] = (2, "&&"), ["=="] = (3, "=="), ["~="] = (3, "!="),
+            ["or"] = (1, null), ["and"] = (2, null), ["=="] = (3, "=="), ["~="] = (3, "!="),
             ["<"] = (3, "<"), [">"] = (3, ">"), ["<="] = (3, "<="), [">="] = (3, ">="),
             ["+"] = (4, "+"), ["-"] = (4, "-"), ["*"] = (5, "*"), ["/"] = (5, "/"),
         };
@@ -20,9 +20,16 @@ internal sealed class LuaTranslator
     private readonly IReadOnlyList<LuaToken> _tokens;
     private readonly List<LuaFunction> _functions = [];
     private readonly List<(string Name, int Arity, LuaToken Token)> _calls = [];
+    private readonly List<(string Name, LuaToken Token, HashSet<string> Variables)> _reads = [];
     private readonly HashSet<string> _variables = new(StringComparer.Ordinal);
+    /// <summary>
+    /// One map per open block, from a Lua name to the C name of the block's own local of that name.
+    /// </summary>
+    private readonly List<Dictionary<string, string>> _scopes = [];
     private HashSet<string>? _currentVariables;
     private int _position;
+    private int _generatedNames;
+    private int _loops;
     private bool _inFunction;
 
     public LuaTranslator(string source) => _tokens = Lex(source);
@@ -48,10 +55,28 @@ internal sealed class LuaTranslator
                 Fail($"Function '{name}' expects {function.Parameters.Count} argument(s).", token);
             }
         }
+        // A name that is read must be declared where it is read, or be a global assigned anywhere.
+        foreach (var (name, token, variables) in _reads)
+        {
+            if (!variables.Contains(name) && !_variables.Contains(name))
+            {
+                Fail($"Undeclared Lua variable '{name}'.", token);
+            }
+        }
 
         var output = new StringBuilder();
         output.AppendLine("#include <stdio.h>");
         output.AppendLine();
+        // Every top-level variable is a C global, so the top-level code and every function share
+        // it, as they share Lua's globals.
+        foreach (var name in _variables.Order(StringComparer.Ordinal))
+        {
+            output.Append("static double lua_var_").Append(name).AppendLine(" = 0.0;");
+        }
+        if (_variables.Count > 0)
+        {
+            output.AppendLine();
+        }
         // Prototypes for every function come before any definition. This lets the generated bodies
         // call each other in any order, including mutual recursion.
         foreach (var function in _functions)
@@ -69,9 +94,8 @@ internal sealed class LuaTranslator
             output.Append("static double lua_fn_").Append(function.Name).Append('(')
                 .Append(ParameterList(function.Parameters)).AppendLine(")");
             output.AppendLine("{");
-            // Parameters are already declared by the C signature, so only the other names assigned
-            // in the function get a zero-initialized local. Ordinal ordering keeps the output
-            // deterministic.
+            // Parameters are already declared by the C signature, so only the function's other own
+            // names get a zero-initialized local. Ordinal ordering keeps the output deterministic.
             foreach (var name in function.Variables.Except(function.Parameters, StringComparer.Ordinal)
                                          .Order(StringComparer.Ordinal))
             {
@@ -90,12 +114,6 @@ internal sealed class LuaTranslator
 
         output.AppendLine("int main(void)");
         output.AppendLine("{");
-        // Every top-level variable becomes a local of main. Functions cannot see them, because
-        // each function body records names into its own set.
-        foreach (var name in _variables.Order(StringComparer.Ordinal))
-        {
-            output.Append("    double lua_var_").Append(name).AppendLine(" = 0.0;");
-        }
         Emit(output, program, 1);
         output.AppendLine("    return 0;");
         output.AppendLine("}");
@@ -106,6 +124,10 @@ internal sealed class LuaTranslator
     private IReadOnlyList<LuaStatement> ParseBlock(bool topLevel, params string[] terminators)
     {
         List<LuaStatement> statements = [];
+        if (!topLevel)
+        {
+            _scopes.Add([]);
+        }
         SkipSeparators();
         while (Current.Kind != LuaTokenKind.End && !terminators.Contains(Current.Text, StringComparer.Ordinal))
         {
@@ -133,6 +155,10 @@ internal sealed class LuaTranslator
                 Fail("Expected a newline or semicolon after the statement.", Current);
             }
             SkipSeparators();
+        }
+        if (!topLevel)
+        {
+            _scopes.RemoveAt(_scopes.Count - 1);
         }
         return statements;
     }
@@ -165,8 +191,8 @@ internal sealed class LuaTranslator
         }
         SkipSeparators();
 
-        // Function bodies collect variables in a fresh set seeded with the parameters. The
-        // enclosing set is restored after "end", so top-level names do not leak into the function.
+        // Function bodies collect their own variables in a fresh set seeded with the parameters. The
+        // enclosing set is restored after "end", so the function's names do not become globals.
         var enclosingVariables = _currentVariables!;
         _currentVariables = new HashSet<string>(StringComparer.Ordinal);
         foreach (var parameter in parameters)
@@ -193,10 +219,16 @@ internal sealed class LuaTranslator
             Expect("=");
             var value = ParseExpression();
             RequireNumeric(value, name);
-            // An assignment without "local" is also recorded as a variable in the current scope.
-            // Both forms produce the same C assignment.
-            _currentVariables!.Add(name.Text);
-            return new LuaAssignment(name.Text, value.C);
+            // A local inside a block or a function gets a C name of its own, which no Lua name can
+            // spell, so it hides an outer variable of the same name only until its block ends.
+            var variable = name.Text;
+            if (_scopes.Count > 0)
+            {
+                variable = $"{++_generatedNames}_{name.Text}";
+                _scopes[^1][name.Text] = variable;
+            }
+            _currentVariables!.Add(variable);
+            return new LuaAssignment(variable, value.C);
         }
         if (Current.Kind == LuaTokenKind.Identifier && Peek(1).Text == "=")
         {
@@ -205,8 +237,13 @@ internal sealed class LuaTranslator
             _position += 2;
             var value = ParseExpression();
             RequireNumeric(value, name);
-            _currentVariables!.Add(name.Text);
-            return new LuaAssignment(name.Text, value.C);
+            // Without "local", a name that is not a local or parameter here is a global.
+            var variable = Resolve(name.Text);
+            if (!_currentVariables!.Contains(variable))
+            {
+                _variables.Add(variable);
+            }
+            return new LuaAssignment(variable, value.C);
         }
         if (Match("print"))
         {
@@ -256,7 +293,9 @@ internal sealed class LuaTranslator
             RequireNumeric(condition, token);
             Expect("do");
             SkipSeparators();
+            _loops++;
             var body = ParseBlock(false, "end");
+            _loops--;
             Expect("end");
             return new LuaWhile(condition.C, body);
         }
@@ -275,12 +314,16 @@ internal sealed class LuaTranslator
             RequireNumeric(step, name);
             Expect("do");
             SkipSeparators();
-            // The loop variable is registered as an ordinary variable of the current scope. It
-            // keeps its final value after the loop, unlike Lua's loop-local control variable.
-            _currentVariables!.Add(name.Text);
+            // The loop variable is the variable that the name means here, else a new one of the
+            // current scope. It keeps its final value after the loop, unlike Lua's loop-local
+            // control variable.
+            var variable = Resolve(name.Text);
+            _currentVariables!.Add(variable);
+            _loops++;
             var body = ParseBlock(false, "end");
+            _loops--;
             Expect("end");
-            return new LuaFor(name.Text, start.C, finish.C, step.C, body);
+            return new LuaFor(variable, start.C, finish.C, step.C, body);
         }
         if (Match("return"))
         {
@@ -301,6 +344,10 @@ internal sealed class LuaTranslator
         }
         if (Match("break"))
         {
+            if (_loops == 0)
+            {
+                Fail("break is supported only inside a loop.", Previous);
+            }
             return new LuaBreak();
         }
         if (Current.Kind == LuaTokenKind.Identifier && Peek(1).Text == "(")
@@ -373,7 +420,7 @@ internal sealed class LuaTranslator
             _position++;
             // The token text still holds its quotes and raw escapes. Unescape strips the quotes
             // and decodes the escapes, then CQuote re-escapes the result as a C literal.
-            left = new LuaValue(CQuote(Unescape(token.Text)), true);
+            left = new LuaValue(CQuote(Unescape(token)), true);
         }
         else if (Current.Kind == LuaTokenKind.Identifier)
         {
@@ -399,7 +446,10 @@ internal sealed class LuaTranslator
             }
             else
             {
-                left = new LuaValue($"lua_var_{token.Text}", false);
+                // Whether the name is declared is checked in Translate, once every global is known.
+                var variable = Resolve(token.Text);
+                _reads.Add((variable, token, _currentVariables!));
+                left = new LuaValue($"lua_var_{variable}", false);
             }
         }
         else
@@ -420,7 +470,20 @@ internal sealed class LuaTranslator
             {
                 Fail("Strings are supported only as direct print arguments.", op);
             }
-            left = new LuaValue($"({left.C} {info.Code} {right.C})", false);
+            if (info.Code is null)
+            {
+                // "and" and "or" give one of their operands, as in Lua. The left one is kept in a
+                // variable of the current scope, so it is evaluated once.
+                var temporary = $"{++_generatedNames}_{op.Text}";
+                _currentVariables!.Add(temporary);
+                left = new LuaValue(op.Text == "or"
+                    ? $"((lua_var_{temporary} = {left.C}) ? lua_var_{temporary} : {right.C})"
+                    : $"((lua_var_{temporary} = {left.C}) ? {right.C} : lua_var_{temporary})", false);
+            }
+            else
+            {
+                left = new LuaValue($"({left.C} {info.Code} {right.C})", false);
+            }
         }
         return left;
     }
@@ -616,8 +679,22 @@ internal sealed class LuaTranslator
         return tokens;
     }
 
-    private static string Unescape(string token) =>
-        Regex.Unescape(token[1..^1]);
+    /// <summary>
+    /// Decodes Lua's escapes: \ddd is decimal, \xXX hexadecimal, \u{XXX} a code point, \z skips
+    /// the spaces after it, and a backslash keeps a quote, a backslash or a newline.
+    /// </summary>
+    private static string Unescape(LuaToken token) =>
+        Regex.Replace(token.Text[1..^1], @"\\(\d{1,3}|x[0-9A-Fa-f]{2}|u\{[0-9A-Fa-f]{1,8}\}|z\s*|.)", match =>
+            match.Groups[1].Value switch
+            {
+                [>= '0' and <= '9', ..] digits when int.Parse(digits) <= 255 => ((char)int.Parse(digits)).ToString(),
+                ['x', .. var hex] => ((char)Convert.ToInt32(hex, 16)).ToString(),
+                ['u', '{', .. var hex, '}'] when Rune.IsValid(Convert.ToInt32(hex, 16)) => char.ConvertFromUtf32(Convert.ToInt32(hex, 16)),
+                ['z', ..] => string.Empty,
+                "a" => "\a", "b" => "\b", "f" => "\f", "n" or "\n" => "\n", "r" => "\r", "t" => "\t", "v" => "\v",
+                "\\" or "\"" or "'" => match.Groups[1].Value,
+                _ => throw new LanguageSyntaxException(new LanguageDiagnostic("Invalid escape sequence in a Lua string.", token.Line, token.Column, "Error")),
+            }, RegexOptions.Singleline);
 
     /// <summary>
     /// The backslash is replaced first. Otherwise the backslashes added by the later replacements
@@ -645,6 +722,12 @@ internal sealed class LuaTranslator
 
     private static void Fail(string message, LuaToken token) =>
         throw new LanguageSyntaxException(new LanguageDiagnostic(message, token.Line, token.Column, "Error"));
+
+    /// <summary>
+    /// The C name of a Lua name: the innermost block local of that name, else the name itself.
+    /// </summary>
+    private string Resolve(string name) =>
+        _scopes.LastOrDefault(scope => scope.ContainsKey(name))?[name] ?? name;
 
     private LuaToken Current => _tokens[_position];
     /// <summary>

@@ -28,9 +28,14 @@ public sealed class LuaLanguageCoreTests
             end
             if count < 5 then print("small") elseif count == 5 then print("say \"five\"") else print("big") end
             print(7 / 2)
+            bump(); print(count)
+            if 1 then local total = 0 end
+            print(total or 9)
+            print("\72\105\x21")
             function half(x)
                 return x / 2
             end
+            function bump() count = count + 1 end
             """;
         var directory = Directory.CreateTempSubdirectory("luacore").FullName;
         File.WriteAllText(Path.Combine(directory, "program.c"), _core.GenerateC(source));
@@ -40,7 +45,7 @@ public sealed class LuaLanguageCoreTests
         var output = Run(Path.Combine(directory, "program"), "", directory);
         Directory.Delete(directory, recursive: true);
 
-        Assert.Equal("6\n12\nsay \"five\"\n3.5\n", output);
+        Assert.Equal("6\n12\nsay \"five\"\n3.5\n6\n6\nHi!\n", output);
     }
 
     [Theory]
@@ -49,6 +54,8 @@ public sealed class LuaLanguageCoreTests
     [InlineData("function f(a)\nend\nf(1, 2)", "Function 'f' expects 1 argument(s).", 3, 1)]
     [InlineData("x = 1\nreturn x", "return is supported only inside a function.", 2, 1)]
     [InlineData("print(\"abc", "Unterminated Lua string.", 1, 7)]
+    [InlineData("print(\"\\q\")", "Invalid escape sequence in a Lua string.", 1, 7)]
+    [InlineData("print(nil)", "Undeclared Lua variable 'nil'.", 1, 7)]
     [InlineData("if 1 then\n  function f() end\nend", "Function declarations are supported only at the top level.", 2, 3)]
     public void RejectedSourceReportsWhereAndWhy(string source, string message, int line, int column)
     {

@@ -132,7 +132,7 @@ internal sealed class LuaTranslator
         while (Current.Kind != LuaTokenKind.End && !terminators.Contains(Current.Text, StringComparer.Ordinal))
         {
             var token = Current;
-            // "and" binds tighter than "||", so this reads as: "function", or "local" followed by
+            // "&&" binds tighter than "||", so this reads as: "function", or "local" followed by
             // "function".
             if (Current.Text == "function" || Current.Text == "local" && Peek(1).Text == "function")
             {
@@ -524,11 +524,11 @@ internal sealed class LuaTranslator
                     output.Append(prefix).AppendLine("{");
                     Emit(output, loop.Body, indent + 1);
                     output.Append(prefix).AppendLine("}");
-                    // Emits a C loop that chooses the comparison direction from the sign of the
-                    // step on every test. A step of 0 always takes the <= branch, so the loop
-                    // never ends while start <= finish. Start, finish and step are re-evaluated
-                    // each iteration, unlike Lua, which evaluates them once.
                     break;
+                // Emits a C loop that chooses the comparison direction from the sign of the
+                // step on every test. A step of 0 always takes the <= branch, so the loop
+                // never ends while start <= finish. Start, finish and step are re-evaluated
+                // each iteration, unlike Lua, which evaluates them once.
                 case LuaFor loop:
                     output.Append(prefix).Append("for (lua_var_").Append(loop.Name).Append(" = ").Append(loop.Start).Append("; ")
                         .Append(loop.Step).Append(" >= 0 ? lua_var_").Append(loop.Name).Append(" <= ").Append(loop.Finish)

@@ -1,9 +1,7 @@
 namespace LuaCore;
 
-using System.Collections.Generic;
-
 /// <summary>
-/// A 'for' loop in form of: <code>for (name = start, finish, step)</code>
+/// A 'for' loop in form of: <code>for name = start, finish, step do</code>
 /// </summary>
 /// <param name="Name">The name of the variable.</param>
 /// <param name="Start">The start of the range.</param>
@@ -25,15 +23,15 @@ internal sealed record LuaReturn(string? Value) : LuaStatement;
 internal sealed record LuaBreak() : LuaStatement;
 
 /// <summary>
-/// A call in form of: <code>call(13, TRUE)</code>
+/// A call in form of: <code>call(13, 2)</code>
 /// </summary>
 internal sealed record LuaCallStatement(string Call) : LuaStatement;
 
 /// <summary>
-/// A user defined function. (aka <code>LuaFunction</code>)
+/// A user defined function.
 /// </summary>
 /// <param name="Name">The name of the function.</param>
 /// <param name="Parameters">The arguments the function can have.</param>
 /// <param name="Body">The statements to be ran in the function.</param>
-/// <param name="Variables">All variables used in the function.</param>
+/// <param name="Variables">The function's own variables, its parameters among them.</param>
 internal sealed record LuaFunction(string Name, IReadOnlyList<string> Parameters, IReadOnlyList<LuaStatement> Body, IReadOnlyList<string> Variables);
